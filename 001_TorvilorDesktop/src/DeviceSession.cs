@@ -17,7 +17,7 @@ public static class RevitProtocol
 
 public sealed class MemoryCredentialStore : ICredentialStore, IActivationKeyStore
 {
-    private readonly string activationKey = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+    private readonly string activationKey = PlatformClient.CreateActivationKey();
     private string? value;
     public Task<string> GetOrCreateActivationKeyAsync(CancellationToken cancellationToken) => Task.FromResult(activationKey);
     public Task<string?> ReadAsync(CancellationToken cancellationToken) => Task.FromResult(value);
@@ -65,7 +65,7 @@ public sealed class DeviceSession(PlatformClient api, ICredentialStore store, Gu
             PlatformClient.CheckToken(token.AccessToken);
             // The token is rejected before it is stored if it is for another product, is not a
             // device token, or has already expired.
-            if (token.Product != "PRODUCT_ID" || token.TokenType != "device" || token.ExpiresAt <= clock.GetUtcNow()) throw new TorvilorException("protocol_error", "Réponse serveur invalide");
+            if (token.Product != Protocol.Product || token.TokenType != "device" || token.ExpiresAt <= clock.GetUtcNow()) throw new TorvilorException("protocol_error", "Réponse serveur invalide");
             License license = await api.ValidateAsync(token.AccessToken, ct);
             // A second server round trip confirms the token maps to the same activation before it
             // is persisted.

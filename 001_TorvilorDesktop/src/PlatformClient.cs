@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -115,7 +116,7 @@ public sealed class PlatformClient
                         var code = value.GetString();
                         if (code is "unavailable" or "conflict" or "invalid" or "missing" or "revoked" or "entitlement_changed"
                             or "wrong_product" or "wrong_way" or "device_seats_full" or "machine_mismatch"
-                            or "already_paired_too_many_machines" or "workstation_seats_full")
+                            or "already_paired_too_many_machines" or "workstation_seats_full" or "invalid_session")
                             error = code;
                     }
                 }
@@ -132,6 +133,11 @@ public sealed class PlatformClient
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new TorvilorException("unavailable", "The request timed out."); }
         catch (JsonException) { throw new TorvilorException("invalid", "The platform answered with something we cannot read."); }
     }
+
+    /// <summary>
+    /// A fresh per-install key: 32 random bytes as 64 lowercase hex characters.
+    /// </summary>
+    public static string CreateActivationKey() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
 
     /// <summary>
     /// Checks that a device token has the expected shape before it is sent.

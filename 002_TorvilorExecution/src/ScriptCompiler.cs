@@ -15,6 +15,7 @@ namespace Torvilor.Execution
     public sealed class CompilationFailure : Exception
     {
         private readonly IReadOnlyList<CodeDiagnostic> _diags;
+        public CompilationFailure(IReadOnlyList<CodeDiagnostic> diagnostics) : base(StringTable.GetText22()) => _diags = diagnostics;
         public IReadOnlyList<CodeDiagnostic> Diagnostics => _diags;
     }
 
