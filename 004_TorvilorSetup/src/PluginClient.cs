@@ -98,6 +98,16 @@ public sealed class PluginClient(SetupPaths paths, IPluginCommands? commands)
 		return null;
 	}
 
+	/// <summary>
+	/// Removes the plugin through the plugin manager when there is one, then deletes the payload
+	/// files that setup wrote; <c>afterRemove</c> runs once they are gone.
+	/// </summary>
+	public void Remove(Action afterRemove)
+	{
+		if (commands != null && Inventory() != null) commands.Run(PluginPayload.HostHome(paths), StringTable.GetString84(), StringTable.GetString99(), StringTable.GetString76(), StringTable.GetString87());
+		FileTransaction.Apply(PluginPayload.PlanRemove(paths), null, afterRemove);
+	}
+
 	/// <summary>Verifies that removal can proceed without a plugin command.</summary>
 	public void CheckRemove()
 	{

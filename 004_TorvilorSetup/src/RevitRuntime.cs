@@ -5,6 +5,11 @@ namespace Torvilor.Setup;
 /// <summary>Determines the target framework from the runtime configuration files.</summary>
 public static class RevitRuntime
 {
+    /// <summary>The Revit years that RevitTarget.IsSupported accepts.</summary>
+    public static readonly string[] Versions = ["2026", "2027", "2028"];
+    public const string ApiAssembly = "RevitAPI.dll";
+    public const string UiAssembly = "RevitAPIUI.dll";
+
     /// <summary>Read from the first runtimeconfig file that exists.</summary>
     public static string Read(string directory)
     {

@@ -124,8 +124,8 @@ public sealed class UpdateClient
                 if (antwort.Content.Headers.ContentLength is { } laenge && laenge != manifest.Size)
                     throw new InvalidOperationException(StringTable.GetString284());
 
-                await using (var von = await antwort.Content.ReadAsStreamAsync(ct))
-                await using (var nach = new FileStream(auslagerung, FileMode.CreateNew, FileAccess.Write,
+                using (var von = await antwort.Content.ReadAsStreamAsync(ct))
+                using (var nach = new FileStream(auslagerung, FileMode.CreateNew, FileAccess.Write,
                     FileShare.None, 81_920, useAsync: true))
                 {
                     var puffer = new byte[81_920];
@@ -164,7 +164,7 @@ public sealed class UpdateClient
     /// </summary>
     public static async Task VerifyFileAsync(string path, UpdateManifest manifest, CancellationToken ct)
     {
-        await using var datei = File.OpenRead(path);
+        using var datei = File.OpenRead(path);
         // The cheap length comparison runs first, so a file of the wrong size is never hashed.
         if (datei.Length != manifest.Size)
             throw new InvalidOperationException(StringTable.GetString286());

@@ -47,7 +47,7 @@ public static class UpgradePolicy
         }
         // Add-in checks run only for schema version 2; other schema versions get the protocol
         // check alone.
-        if (package.SchemaVersion == 2) { foreach (var target in package.SupportedTargets) { VerifyAddin(Path.Combine(package.AddinDirectory(directory, target), "Torvilor.addin"), target); } }
+        if (package.SchemaVersion == 2) { foreach (var target in package.SupportedTargets) { VerifyAddin(Path.Combine(package.AddinDirectory(directory, target), "Torvilor.Extensibility.dll"), target); } }
     }
     private static IEnumerable<string> PayloadLibraries(Package package, string directory)
     {
@@ -63,8 +63,8 @@ public static class UpgradePolicy
         var revitMajor = int.Parse(target.RevitVersion) - 2000;
         foreach (var expected in new[] { "RevitAPI", "RevitAPIUI" })
         { if (!metadata.AssemblyReferences.Select(metadata.GetAssemblyReference).Any(r => metadata.GetString(r.Name) == expected && r.Version.Major == revitMajor)) { throw new InvalidOperationException("Revit " + target.RevitVersion + " add-in does not depend on the matching Revit API."); } }
-        // Any framework value other than "net10" is expected to declare .NET 8.
-        var framework = target.Framework == "net10" ? ".NETCoreApp,Version=v10.0" : ".NETCoreApp,Version=v8.0";
+        // A net10.0-windows add-in declares .NET 10; every other supported framework declares .NET 8.
+        var framework = target.Framework == "net10.0-windows" ? ".NETCoreApp,Version=v10.0" : ".NETCoreApp,Version=v8.0";
         foreach (var attribute in metadata.GetAssemblyDefinition().GetCustomAttributes())
         { var value = metadata.GetCustomAttribute(attribute); if (value.Constructor.Kind != HandleKind.MemberReference) { continue; } var c = metadata.GetMemberReference((MemberReferenceHandle)value.Constructor); if (c.Parent.Kind != HandleKind.TypeReference) { continue; } var t = metadata.GetTypeReference((TypeReferenceHandle)c.Parent); if (metadata.GetString(t.Namespace) != "System.Runtime.Versioning" || metadata.GetString(t.Name) != "TargetFrameworkAttribute") { continue; } var reader = metadata.GetBlobReader(value.Value); if (reader.ReadUInt16() == 1 && reader.ReadSerializedString() == framework) { return; } }
         throw new InvalidOperationException("Revit " + target.RevitVersion + " add-in does not identify its target framework as its runtime.");
