@@ -21,6 +21,27 @@ internal sealed class ActivationForm : UpdatePromptForm
     private Func<Task>? _connectFlow;
     private readonly SetupPaths _paths;
 
+    public ActivationForm(Package package, Registration registration, SetupPaths paths) : base(true, package.Version, true)
+    {
+        _paths = paths;
+        _cts = new CancellationTokenSource();
+        // Like the MCP server's client: no redirects, a 15-second timeout and a 4 MiB answer at most.
+        _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(15), MaxResponseContentBufferSize = 4 * 1024 * 1024 };
+        PlatformClient platform = new(_http, package.Origin);
+        // The MCP server's store and identifier on Windows, so one activation serves both.
+        string directory = Torvilor.Bridge.Installation.DirectoryFor(platform.Origin);
+        _session = new DeviceSession(platform, new Torvilor.Bridge.WindowsCredentialStore(directory, platform.Origin), Torvilor.Bridge.Installation.LoadOrCreate(directory));
+        _pollTimer = new System.Windows.Forms.Timer { Interval = 2000 };
+        ActivationHandlers handlers = new() { Owner = this, Package = package, Paths = paths, Registration = registration };
+        Shown += handlers.OnSyncAsync;
+        AddPrimaryAction(handlers.OnShownAsync);
+        AddSecondaryAction(handlers.OnInstall);
+        _pollTimer.Tick += handlers.OnConfigure;
+        FormClosed += handlers.OnFormClosed;
+        _connectFlow = ValidateAsync;
+        _pollTimer.Start();
+    }
+
     private void ShowInstalledConfiguration(Package package, Registration registrations)
     {
         try
@@ -49,13 +70,13 @@ internal sealed class ActivationForm : UpdatePromptForm
     /// </summary>
     private string CodeText(TorvilorException error) => error.Code switch
     {
-        "auth.not_found" => "Доступ не найден. Активируйте код доступа или войдите в ваш аккаунт.",
-        "auth.quota_exceeded" => "Достигнут лимит активных устройств для этого аккаунта.",
-        "auth.network_unreachable" or "network.failure" => _isEnterprise
+        "auth.not_found" or "missing" => "Доступ не найден. Активируйте код доступа или войдите в ваш аккаунт.",
+        "auth.quota_exceeded" or "device_seats_full" or "workstation_seats_full" or "already_paired_too_many_machines" => "Достигнут лимит активных устройств для этого аккаунта.",
+        "auth.network_unreachable" or "network.failure" or "unavailable" => _isEnterprise
             ? "Не удалось настроить корпоративное подключение. Проверьте код доступа, права устройства и состояние сервера."
             : "Нет соединения с сервером. Проверьте интернет и повторите попытку.",
         "env.offline_grace_expired" => "Нет соединения с сервером, а офлайн-доступ истёк. Восстановите интернет и повторите попытку.",
-        "auth.token_invalid" => "Сервер отклонил авторизацию. Проверьте данные доступа и повторите попытку.",
+        "auth.token_invalid" or "invalid" or "revoked" => "Сервер отклонил авторизацию. Проверьте данные доступа и повторите попытку.",
         "auth.rate_limited" or "rate.limited" => "Слишком много попыток. Подождите указанное время и повторите попытку.",
         _ => "Не удалось выполнить действие. Проверьте данные и сетевое подключение."
     };
@@ -113,7 +134,7 @@ internal sealed class ActivationForm : UpdatePromptForm
             string code = error.Code ?? string.Empty;
             // An absent or rejected token sends the user back to code entry instead of a repair
             // state, since only a new activation can recover it.
-            if (code is "auth.required" or "auth.token_invalid")
+            if (code is "auth.required" or "auth.token_invalid" or "missing_license" or "invalid_session")
             {
                 EnterpriseSetup();
             }

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Updater;
 
-internal sealed class RoundedButton : Button
+internal sealed partial class RoundedButton : Button
 {
     private bool mouseOver;
 

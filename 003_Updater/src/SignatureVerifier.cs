@@ -48,7 +48,7 @@ internal static class SignatureVerifier
         {
             // A handle of -1 means no interactive window. Any nonzero result means the file is not
             // trusted.
-            if (WinVerifyTrust(new nint(-1), ref action, ref trust) != 0)
+            if (WinVerifyTrust(new IntPtr(-1), ref action, ref trust) != 0)
                 throw new InvalidOperationException(Resources.Labels.O());
             // Each helper may return zero, and every later step is skipped once one does. This
             // reads the first signer (not a countersigner) and the first certificate in its chain.
@@ -83,7 +83,7 @@ internal static class SignatureVerifier
             // State action 2 closes the state opened by the verify call. This runs even when a
             // check threw, so the WinTrust state is always released.
             trust.StateAction = 2;
-            _ = WinVerifyTrust(new nint(-1), ref action, ref trust);
+            _ = WinVerifyTrust(new IntPtr(-1), ref action, ref trust);
             // DestroyStructure frees the marshalled path string before the block itself is freed.
             Marshal.DestroyStructure<WinTrustFileInfo>(fileInfoPtr);
             Marshal.FreeHGlobal(fileInfoPtr);

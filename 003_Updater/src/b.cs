@@ -7,7 +7,7 @@ namespace Updater;
 /// The base dialog for the code prompt. Derived forms set the state through SetMode and attach
 /// handlers for the primary and secondary actions.
 /// </summary>
-internal class UpdatePromptForm : Form
+internal partial class UpdatePromptForm : Form
 {
     private readonly PictureBox logo = new() { SizeMode = PictureBoxSizeMode.Zoom, TabStop = false };
     private readonly Label title = CreateLabel(22, FontStyle.Bold, Color.FromArgb(23, 23, 23)), subtitle = CreateLabel(11), mode = CreateLabel(9);
