@@ -14,7 +14,9 @@ sealed class Lab
     public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
     public readonly SetupPaths Paths;
 
-    public Lab() => Paths = new(Path.Combine(Folder, "root"), Path.Combine(Folder, "home", "config.toml"), Path.Combine(Folder, "Addins", "2026"), Path.Combine(Folder, "state", "torvilor-bak.json"));
+    public Lab() : this(null, null, null) { }
+
+    public Lab(string? config, string? addins, string? state) => Paths = new(Path.Combine(Folder, "root"), config ?? Path.Combine(Folder, "home", "config.toml"), addins ?? Path.Combine(Folder, "Addins", "2026"), state ?? Path.Combine(Folder, "state", "torvilor-bak.json"));
 
     public static Package Package(string version = Version, string origin = "http://127.0.0.1:1/") => new(2, version, origin, true, Targets: [Target], RevitProtocol: Protocol);
 
