@@ -57,6 +57,7 @@ public sealed class RevitConnection(string sessionDirectory)
         catch (Exception error) when (error is TimeoutException or IOException) { throw new TorvilorException("revit_unavailable", "The Revit session did not answer."); }
         await WriteLineAsync(pipe, new RevitRequest(session.SessionId, ExecuteMethod, requestId, code), ct);
         RevitResponse? response;
+        // The answer holds a result of at most MaxResultBytes, or diagnostics, inside its envelope.
         try { response = JsonSerializer.Deserialize<RevitResponse>(await ReadLineAsync(pipe, RevitProtocol.MaxResultBytes * 2, ct) ?? throw new IOException(), Protocol.Json); }
         catch (IOException)
         {
@@ -131,6 +132,7 @@ public sealed class RevitSessionServer : IDisposable
         {
             try
             {
+                // A request carries at most MaxCodeLength characters, each at most 6 bytes once escaped.
                 var request = JsonSerializer.Deserialize<RevitRequest>(await RevitConnection.ReadLineAsync(pipe, RevitProtocol.MaxCodeLength * 8, stopping.Token) ?? "null", Protocol.Json);
                 await RevitConnection.WriteLineAsync(pipe, await AnswerAsync(request), stopping.Token);
             }
