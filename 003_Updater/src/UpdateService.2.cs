@@ -13,7 +13,7 @@ internal static class ScheduledTaskManager
 {
     private const string TaskName = "Torvilor Revit automatic updates v1";
 
-    static string UserSid => System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value;
+    static string UserSid { get { using var identity = System.Security.Principal.WindowsIdentity.GetCurrent(); return identity.User!.Value; } }
 
     /// <summary>
     /// The task path is per user and per bundle root. The root is normalized to a full, lowercase
@@ -34,7 +34,7 @@ internal static class ScheduledTaskManager
     {
         string xml;
         try { dynamic task = ((dynamic)Scheduler()).GetTask(BuildStateName(paths)); xml = (string)task.Xml; }
-        catch (Exception exception) when (exception.HResult == unchecked((int)0x80070002)) { return null; }
+        catch (Exception exception) when (exception.HResult is unchecked((int)0x80070002) or unchecked((int)0x80070003)) { return null; }
         var document = XDocument.Parse(xml);
         var ns = (XNamespace)"http://schemas.microsoft.com/windows/2004/02/mit/task";
         var action = document.Descendants(ns + "Exec").SingleOrDefault();

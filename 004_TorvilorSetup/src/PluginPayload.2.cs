@@ -82,9 +82,9 @@ public static class PluginPayload
     public static void VerifyTemplate(string directory)
     {
         var files = EnumerateFiles(directory).ToArray();
-        // The bound allows 3 to 99 bundled files. Together with the added .mcp.json and
+        // The bound allows 3 to 98 bundled files. Together with the added .mcp.json and
         // marketplace file, this keeps the owned total within the 100 that ReadState accepts.
-        if (files.Length is < 3 or > 99) throw new InvalidOperationException("The bundled Torvilor Claude plugin has an invalid file count.");
+        if (files.Length is < 3 or > 98) throw new InvalidOperationException("The bundled Torvilor Claude plugin has an invalid file count.");
         var manifest = JsonNode.Parse(File.ReadAllText(Path.Combine(directory, ".claude-plugin", "plugin.json")))!;
         if (manifest["name"]?.GetValue<string>() != Name ||
             manifest["skills"]?.GetValue<string>() != StringTable.GetString122() ||

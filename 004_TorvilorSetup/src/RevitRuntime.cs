@@ -19,9 +19,8 @@ public static class RevitRuntime
             var path = Path.Combine(directory, name);
             if (!File.Exists(path)) continue;
             using var document = JsonDocument.Parse(File.ReadAllText(path));
-            // A "version" of "10.0" yields "net10.0-windows" only if the stored value carries the
-            // "net" prefix; otherwise the result is "10.0-windows".
-            return document.RootElement.GetProperty("runtimeOptions").GetProperty("version").GetString() + "-windows";
+            // A "tfm" of "net10.0" yields "net10.0-windows".
+            return document.RootElement.GetProperty("runtimeOptions").GetProperty("tfm").GetString() + "-windows";
         }
         throw new InvalidOperationException("Revit API DLLs are not current.");
     }

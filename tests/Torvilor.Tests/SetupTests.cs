@@ -81,6 +81,11 @@ public class SetupTests
         File.Delete(stranger);
         File.AppendAllText(state.Files[0].Path, " ");
         Assert.Throws<InvalidOperationException>(() => PluginPayload.PlanRemove(lab.Paths));
+
+        var crowded = new Lab();
+        var release = crowded.Release(Lab.Package());
+        for (var i = 0; i < 96; i++) Lab.Write(Path.Combine(release, "plugin", "skills", $"skill{i}.md"), "");
+        Assert.Throws<InvalidOperationException>(() => PluginPayload.PlanInstall(crowded.Paths, Lab.Package(), release));
     }
 
     [Fact]
@@ -135,7 +140,7 @@ public class SetupTests
         Assert.Empty(RevitDiscovery.Find([new("2026", folder)]));
         foreach (var assembly in new[] { typeof(Autodesk.Revit.DB.Document).Assembly, typeof(Autodesk.Revit.UI.UIApplication).Assembly })
             File.Copy(assembly.Location, Path.Combine(folder, Path.GetFileName(assembly.Location)));
-        Lab.Write(Path.Combine(folder, "RevitAPI.runtimeconfig.json"), "{\"runtimeOptions\":{\"version\":\"net10.0\"}}");
+        Lab.Write(Path.Combine(folder, "RevitAPI.runtimeconfig.json"), "{\"runtimeOptions\":{\"tfm\":\"net10.0\",\"framework\":{\"name\":\"Microsoft.NETCore.App\",\"version\":\"10.0.0\"}}}");
         var found = Assert.Single(RevitDiscovery.Find([new("2026", folder), new("2026", folder)]));
         Assert.Equal(Lab.Target, found.Target);
         RevitDiscovery.RequireSupported(Lab.Package(), [found]);
