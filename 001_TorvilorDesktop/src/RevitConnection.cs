@@ -117,12 +117,17 @@ public sealed class RevitSessionServer : IDisposable
 
     private async Task AcceptAsync()
     {
-        while (!stopping.IsCancellationRequested)
+        NamedPipeServerStream Listen() => new(Session.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var pipe = Listen();
+        while (true)
         {
-            var pipe = new NamedPipeServerStream(Session.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try { await pipe.WaitForConnectionAsync(stopping.Token); }
             catch (OperationCanceledException) { pipe.Dispose(); return; }
+            // The next instance listens before this one is served and closed, so a caller that
+            // connects right after an answer never meets a pipe name with no instance behind it.
+            var next = Listen();
             _ = ServeAsync(pipe);
+            pipe = next;
         }
     }
 
