@@ -13,7 +13,7 @@ public sealed class RevitConnection(string sessionDirectory)
 {
     public const string ExecuteMethod = "execute";
 
-    public static string DefaultSessionDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Torvilor", "sessions");
+    public static string DefaultSessionDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Torvilor", "sessions");
 
     /// <summary>The sessions whose Revit still runs and speaks this protocol version.</summary>
     public IReadOnlyList<RevitSession> OpenSessions()
