@@ -34,7 +34,7 @@ internal sealed class ActivationForm : UpdatePromptForm
         _pollTimer = new System.Windows.Forms.Timer { Interval = 2000 };
         ActivationHandlers handlers = new() { Owner = this, Package = package, Paths = paths, Registration = registration };
         Shown += handlers.OnSyncAsync;
-        AddPrimaryAction(handlers.OnShownAsync);
+        AddPrimaryAction(handlers.OnPrimaryActionAsync);
         AddSecondaryAction(handlers.OnInstall);
         _pollTimer.Tick += handlers.OnConfigure;
         FormClosed += handlers.OnFormClosed;
@@ -42,11 +42,11 @@ internal sealed class ActivationForm : UpdatePromptForm
         _pollTimer.Start();
     }
 
-    private void ShowInstalledConfiguration(Package package, Registration registrations)
+    private void ShowInstalledConfiguration(Package package, Registration registration)
     {
         try
         {
-            Torvilor.Setup.SetupState? state = registrations.CurrentState();
+            SetupState? state = registration.CurrentState();
             string? installed = state?.Version;
             SetDetailText(installed is null
                 ? "Revit не настроен."
@@ -59,7 +59,7 @@ internal sealed class ActivationForm : UpdatePromptForm
 
         // The update status is shown even when reading the registration failed, because it is read
         // separately.
-        Torvilor.Setup.UpdateStatus? status = UpdateService.ReadStatus();
+        UpdateStatus? status = UpdateService.ReadStatus();
         string updateDetail = status is null ? "Проверка обновлений ещё не выполнялась." : $"{status.Message}{Environment.NewLine}Последняя проверка: {status.CheckedAt.LocalDateTime:g}";
         SetWarningText(updateDetail);
     }
@@ -84,7 +84,7 @@ internal sealed class ActivationForm : UpdatePromptForm
     private void EnterpriseSetup()
     {
         _connectFlow = ActivateAsync;
-        SetMode(Level.Option1, "Подключение устройства", "Код доступа активирует это устройство. Вход по почте подключает устройство к вашему аккаунту.", "Активировать");
+        SetMode(Level.EnterCode, "Подключение устройства", "Код доступа активирует это устройство. Вход по почте подключает устройство к вашему аккаунту.", "Активировать");
     }
 
     private void Connected(string detail)
@@ -95,7 +95,7 @@ internal sealed class ActivationForm : UpdatePromptForm
         // Only the exact "device_synced" status counts as synced. A missing state file reads as
         // not synced.
         bool synced = state?.Status == "device_synced";
-        SetMode(Level.Option3, synced ? "Связь подтверждена" : "Связь требует внимания", synced ? detail + " Запустите команду Torvilor в Revit." : detail + " " + (state?.Message ?? "Состояние плагина неизвестно."), "Проверить подключение");
+        SetMode(Level.Connected, synced ? "Связь подтверждена" : "Связь требует внимания", synced ? detail + " Запустите команду Torvilor в Revit." : detail + " " + (state?.Message ?? "Состояние плагина неизвестно."), "Проверить подключение");
     }
 
     private async Task ValidateAsync()
@@ -104,14 +104,14 @@ internal sealed class ActivationForm : UpdatePromptForm
         // terminal message, while ActivateAsync returns without changing the screen.
         if (!AllowsCancel)
         {
-            SetMode(Level.Option6, "Подключение недоступно", "Проверка подключения недоступна в этом режиме.", "Закрыть");
+            SetMode(Level.Unavailable, "Подключение недоступно", "Проверка подключения недоступна в этом режиме.", "Закрыть");
             return;
         }
 
         // The button is re-armed to repeat validation, so a retry after a repair message runs this
         // same flow.
         _connectFlow = ValidateAsync;
-        SetMode(Level.Option0, "Проверяем подключение", "Синхронизируем с Torvilor.Env и подключаем устройство к Revit.", "validate");
+        SetMode(Level.Checking, "Проверяем подключение", "Синхронизируем с Torvilor.Env и подключаем устройство к Revit.", "validate");
         try
         {
             License license = await _session.ValidateAsync(_cts.Token).ConfigureAwait(true);
@@ -140,7 +140,7 @@ internal sealed class ActivationForm : UpdatePromptForm
             }
             else
             {
-                SetMode(Level.Option5, "Подключение не завершено", CodeText(error), "repair");
+                SetMode(Level.NeedsRepair, "Подключение не завершено", CodeText(error), "repair");
             }
         }
         catch (OperationCanceledException)
@@ -150,7 +150,7 @@ internal sealed class ActivationForm : UpdatePromptForm
         {
             if (!IsDisposed)
             {
-                SetMode(Level.Option5, "Что-то пошло не так", "Не удалось связаться с сервером. Повторите попытку.", "repair");
+                SetMode(Level.NeedsRepair, "Что-то пошло не так", "Не удалось связаться с сервером. Повторите попытку.", "repair");
             }
         }
     }
@@ -171,11 +171,11 @@ internal sealed class ActivationForm : UpdatePromptForm
         }
         catch (TorvilorException)
         {
-            SetMode(Level.Option4, "Код доступа выглядит неполным", "Проверьте код доступа и повторите попытку.", "Активировать");
+            SetMode(Level.CodeRejected, "Код доступа выглядит неполным", "Проверьте код доступа и повторите попытку.", "Активировать");
             return;
         }
 
-        SetMode(Level.Option2, "Проверяем код", "Подключаем этот компьютер к корпоративной лицензии.", "activate");
+        SetMode(Level.Activating, "Проверяем код", "Подключаем этот компьютер к корпоративной лицензии.", "activate");
         try
         {
             // Machine names shorter than two characters are replaced with a fixed workstation
@@ -190,7 +190,7 @@ internal sealed class ActivationForm : UpdatePromptForm
         {
             if (!IsDisposed)
             {
-                SetMode(Level.Option4, "Код не подошёл", CodeText(error), "Активировать");
+                SetMode(Level.CodeRejected, "Код не подошёл", CodeText(error), "Активировать");
             }
         }
         catch (OperationCanceledException)
@@ -200,7 +200,7 @@ internal sealed class ActivationForm : UpdatePromptForm
         {
             if (!IsDisposed)
             {
-                SetMode(Level.Option4, "Что-то пошло не так", "Не удалось связаться с сервером. Повторите попытку.", "Активировать");
+                SetMode(Level.CodeRejected, "Что-то пошло не так", "Не удалось связаться с сервером. Повторите попытку.", "Активировать");
             }
         }
     }
@@ -237,7 +237,7 @@ internal sealed class ActivationForm : UpdatePromptForm
         /// This is async void because it is an event handler. Exceptions that the flows do not
         /// catch would reach the message loop, so each flow catches its own errors.
         /// </summary>
-        internal async void OnShownAsync(object? sender, EventArgs e)
+        internal async void OnPrimaryActionAsync(object? sender, EventArgs e)
         {
             if (Owner._connectFlow is not null)
             {

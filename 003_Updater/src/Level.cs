@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-using System.Text.Json;
 
 namespace Updater
 {
@@ -8,12 +6,12 @@ namespace Updater
     /// </summary>
     enum Level
     {
-        Option0 = 0,
-        Option1 = 1,
-        Option2 = 2,
-        Option3 = 3,
-        Option4 = 4,
-        Option5 = 5,
-        Option6 = 6,
+        Checking = 0,
+        EnterCode = 1,
+        Activating = 2,
+        Connected = 3,
+        CodeRejected = 4,
+        NeedsRepair = 5,
+        Unavailable = 6,
     }
 }

@@ -66,16 +66,14 @@ internal static class SignatureVerifier
             CertificateBlob context = Marshal.PtrToStructure<CertificateBlob>(certificatePtr);
             // An encoded certificate must be non-empty and no larger than 0x20000 bytes (128 KiB)
             // before it is copied into managed memory.
-            bool size = context.DataLength > 0x20000 || context.DataLength == 0;
-            nint certificate = context.Data;
-            if (size | (certificate == IntPtr.Zero))
+            if (context.DataLength > 0x20000 || context.DataLength == 0 || context.Data == IntPtr.Zero)
                 throw new InvalidOperationException(Resources.Labels.p());
 
             byte[] encoded = new byte[(int)context.DataLength];
-            Marshal.Copy(certificate, encoded, 0, encoded.Length);
-            using X509Certificate2 certificate2 = X509CertificateLoader.LoadCertificate(encoded);
+            Marshal.Copy(context.Data, encoded, 0, encoded.Length);
+            using X509Certificate2 certificate = X509CertificateLoader.LoadCertificate(encoded);
             // The thumbprint match ignores case. A null list always rejects the file.
-            if (package.UpdateSignerThumbprints is null || !package.UpdateSignerThumbprints.Contains(certificate2.GetCertHashString(), StringComparer.OrdinalIgnoreCase))
+            if (package.UpdateSignerThumbprints is null || !package.UpdateSignerThumbprints.Contains(certificate.GetCertHashString(), StringComparer.OrdinalIgnoreCase))
                 throw new InvalidOperationException(Resources.Labels.Q());
         }
         finally

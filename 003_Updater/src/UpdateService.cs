@@ -76,10 +76,10 @@ internal static class UpdateService
             // old copy.
             string digest = System.Convert.ToHexString(
                 System.Security.Cryptography.SHA256.HashData(file)).ToLowerInvariant();
-            string droppings = System.IO.Path.Combine(LocalRoot, Resources.Labels.an(),
+            string copyDirectory = System.IO.Path.Combine(LocalRoot, Resources.Labels.an(),
                 package.Version + Resources.Labels.aO() + digest);
-            System.IO.Directory.CreateDirectory(droppings);
-            string local = System.IO.Path.Combine(droppings, Resources.Labels.am());
+            System.IO.Directory.CreateDirectory(copyDirectory);
+            string local = System.IO.Path.Combine(copyDirectory, Resources.Labels.am());
             // An existing copy is reused. Its folder name already contains its hash, so a file
             // there with the same name is taken to be that content.
             if (!System.IO.File.Exists(local))
@@ -91,7 +91,7 @@ internal static class UpdateService
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                WorkingDirectory = droppings
+                WorkingDirectory = copyDirectory
             };
             foreach (string argument in new[]
                      {
@@ -170,9 +170,9 @@ internal static class UpdateService
                     Torvilor.Setup.PluginClient.ForCurrentUser(paths).Sync();
                 }
 
-                var client2 = new Torvilor.Setup.UpdateClient(client, package);
+                var updates = new Torvilor.Setup.UpdateClient(client, package);
                 Torvilor.Setup.UpdateManifest? manifest =
-                    await client2.CheckAsync(timeout.Token);
+                    await updates.CheckAsync(timeout.Token);
                 if (manifest == null)
                 {
                     // No newer release was found, so the installed version is recorded as the
@@ -182,14 +182,14 @@ internal static class UpdateService
                 }
 
                 WriteStatus(Resources.Labels.bU(), manifest.Version + Resources.Labels.bu(), manifest.Version);
-                string staged = await client2.DownloadAsync(
+                string staged = await updates.DownloadAsync(
                     manifest, LocalRoot, timeout.Token);
                 SignatureVerifier.VerifyPackageSignature(staged, package, manifest.Version);
 
                 // The release is asked for again after the download, so that a release replaced
                 // during the transfer is never installed.
                 Torvilor.Setup.UpdateManifest? latest =
-                    await client2.CheckAsync(timeout.Token);
+                    await updates.CheckAsync(timeout.Token);
                 if (!manifest.SameReleaseAs(latest))
                 {
                     // Published again while this one transferred: prepared
@@ -255,7 +255,7 @@ internal static class UpdateService
                         staged, manifest, timeout.Token);
                     SignatureVerifier.VerifyPackageSignature(staged, package, manifest.Version);
 
-                    string? droppings =
+                    string logPath =
                         System.IO.Path.Combine(LocalRoot, string.Concat(Resources.Labels.bx(), manifest.Version,
                                                                  Resources.Labels.bY()));
                     var start = new System.Diagnostics.ProcessStartInfo(staged)
@@ -269,7 +269,7 @@ internal static class UpdateService
                                  Resources.Labels.bZ(),
                                  Resources.Labels.bz(),
                                  Resources.Labels.CA(),
-                                 string.Concat(Resources.Labels.Ca(), droppings),
+                                 string.Concat(Resources.Labels.Ca(), logPath),
                                  string.Concat(Resources.Labels.CB(), package.Version)
                              })
                     {
@@ -314,7 +314,7 @@ internal static class UpdateService
                     System.IO.File.WriteAllText(System.IO.Path.Combine(LocalRoot, Resources.Labels.Cg()),
                                                 caught.ToString());
                 }
-                catch (System.Exception caught2) when (caught2 is System.IO.IOException
+                catch (System.Exception writeFailure) when (writeFailure is System.IO.IOException
                                                           or System.UnauthorizedAccessException)
                 {
                 }

@@ -64,13 +64,13 @@ internal partial class UpdatePromptForm : Form
         toggle.LinkClicked += Expand;
         Controls.AddRange([logo, title, subtitle, mode, tokenSet, primary, toggle, permissions, details, message]);
         AcceptButton = primary;
-        // The dialog starts in Option0, where the primary button is disabled.
-        SetMode(Level.Option0, Resources.Labels.K(), Resources.Labels.k(), Resources.Labels.L());
+        // The dialog starts in Checking, where the primary button is disabled.
+        SetMode(Level.Checking, Resources.Labels.K(), Resources.Labels.k(), Resources.Labels.L());
         ResumeLayout(true);
     }
 
     /// <summary>
-    /// Option3 clears the entered code. Option1 and Option4 move focus to the code box, but only in
+    /// Connected clears the entered code. EnterCode and CodeRejected move focus to the code box, but only in
     /// the normal view.
     /// </summary>
     protected void SetMode(Level state, string heading, string line, string button)
@@ -79,10 +79,10 @@ internal partial class UpdatePromptForm : Form
         this.heading = heading;
         this.line = line;
         this.button = button;
-        if (state == Level.Option3)
+        if (state == Level.Connected)
             token.Clear();
         UpdateState();
-        if ((state == Level.Option1 || state == Level.Option4) && !advanced)
+        if ((state == Level.EnterCode || state == Level.CodeRejected) && !advanced)
             token.Focus();
     }
 
@@ -111,25 +111,25 @@ internal partial class UpdatePromptForm : Form
         subtitle.Text = advanced ? installMode : line;
         primary.Text = advanced ? Resources.Labels.M() : button;
         UpdatePrimaryEnabled();
-        // The code box shows only in the normal view and in Option1, Option2 or Option4. In
-        // Option2 it is visible but read-only.
-        bool showical = !advanced && state is Level.Option1 or Level.Option2 or Level.Option4;
-        tokenSet.Visible = mode.Visible = showical;
-        token.ReadOnly = state == Level.Option2;
+        // The code box shows only in the normal view and in EnterCode, Activating or CodeRejected. In
+        // Activating it is visible but read-only.
+        bool showCode = !advanced && state is Level.EnterCode or Level.Activating or Level.CodeRejected;
+        tokenSet.Visible = mode.Visible = showCode;
+        token.ReadOnly = state == Level.Activating;
         details.Visible = message.Visible = advanced;
         toggle.Text = advanced ? Resources.Labels.m() : Resources.Labels.g();
-        // The height depends on the view and state. For example, Option4 at 120 DPI is S(440) =
+        // The height depends on the view and state. For example, CodeRejected at 120 DPI is S(440) =
         // 550 pixels.
-        ClientSize = new(S(560), S(advanced ? 500 : state == Level.Option4 ? 440 : state is Level.Option1 or Level.Option2 ? 400 : state == Level.Option5 ? 380 : 340));
+        ClientSize = new(S(560), S(advanced ? 500 : state == Level.CodeRejected ? 440 : state is Level.EnterCode or Level.Activating ? 400 : state == Level.NeedsRepair ? 380 : 340));
         ResumeLayout(true);
     }
 
     /// <summary>
-    /// In the advanced view the button works only when cancelling is allowed. Otherwise Option1 and
-    /// Option4 need a non-blank code, Option0, Option2 and Option6 stay disabled, and every other
+    /// In the advanced view the button works only when cancelling is allowed. Otherwise EnterCode and
+    /// CodeRejected need a non-blank code, Checking, Activating and Unavailable stay disabled, and every other
     /// state is enabled.
     /// </summary>
-    private void UpdatePrimaryEnabled() => primary.Enabled = advanced ? AllowsCancel : state switch { Level.Option1 or Level.Option4 => !string.IsNullOrWhiteSpace(token.Text), Level.Option0 or Level.Option2 or Level.Option6 => false, _ => true };
+    private void UpdatePrimaryEnabled() => primary.Enabled = advanced ? AllowsCancel : state switch { Level.EnterCode or Level.CodeRejected => !string.IsNullOrWhiteSpace(token.Text), Level.Checking or Level.Activating or Level.Unavailable => false, _ => true };
     protected override void OnLayout(LayoutEventArgs levent)
     {
         base.OnLayout(levent);
@@ -139,16 +139,16 @@ internal partial class UpdatePromptForm : Form
             return;
         Place(logo, 36, 28, 84, 24);
         Place(title, 36, 98, 488, 44);
-        Place(subtitle, 36, 148, 488, advanced ? 32 : state is Level.Option3 or Level.Option4 or Level.Option5 ? 84 : 52);
-        // In Option4 the code box sits 40 units lower to make room for the taller subtitle.
-        int topY = state == Level.Option4 ? 236 : 196;
+        Place(subtitle, 36, 148, 488, advanced ? 32 : state is Level.Connected or Level.CodeRejected or Level.NeedsRepair ? 84 : 52);
+        // In CodeRejected the code box sits 40 units lower to make room for the taller subtitle.
+        int topY = state == Level.CodeRejected ? 236 : 196;
         Place(mode, 36, topY, 488, 22);
         Place(tokenSet, 36, topY + 24, 488, 44);
         // These coordinates are relative to the bordered panel, not the form.
         Place(token, 12, 8, 460, 28);
         Place(details, 36, 188, 488, 112);
         Place(message, 36, 308, 488, 80);
-        int buttonY = advanced ? 400 : state == Level.Option4 ? 334 : state is Level.Option1 or Level.Option2 ? 294 : state == Level.Option5 ? 284 : 244;
+        int buttonY = advanced ? 400 : state == Level.CodeRejected ? 334 : state is Level.EnterCode or Level.Activating ? 294 : state == Level.NeedsRepair ? 284 : 244;
         Place(primary, 36, buttonY, 488, 40);
         // The footer is placed 37 units above the bottom, with the height converted back to 96 DPI
         // units. At 96 DPI and height 340, the footer top is 303.
