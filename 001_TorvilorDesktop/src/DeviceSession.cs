@@ -30,9 +30,6 @@ public sealed class DeviceSession(PlatformClient api, ICredentialStore store, Gu
     private readonly TimeProvider clock = clock ?? TimeProvider.System;
     private readonly SemaphoreSlim clientGuard = new(1, 1);
     private readonly SemaphoreSlim storeGuard = new(1, 1);
-    private PlatformClient api = api;
-    private ICredentialStore store = store;
-    private Guid installationId = installationId;
 
     public static string NormalizeActivationCode(string code)
     {

@@ -125,9 +125,8 @@ public sealed class PlatformClient
                 throw new TorvilorException(error, $"The platform answered with {error} ({(int)response.StatusCode}).");
             }
 
-            var value2 = await response.Content.ReadFromJsonAsync<T>(Protocol.Json, ct);
             // A reply body of JSON null reads as null and is refused as unreadable.
-            return value2 ?? throw new TorvilorException("invalid", "The platform answered with nothing we can read.");
+            return await response.Content.ReadFromJsonAsync<T>(Protocol.Json, ct) ?? throw new TorvilorException("invalid", "The platform answered with nothing we can read.");
         }
         catch (HttpRequestException) { throw new TorvilorException("unavailable", "Could not reach the platform."); }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new TorvilorException("unavailable", "The request timed out."); }

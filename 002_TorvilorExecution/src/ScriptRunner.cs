@@ -110,7 +110,7 @@ namespace Torvilor.Execution
             /// </summary>
             private void Precharge(int bytes)
             {
-                if (Length + bytes > 262144L)
+                if (Length + bytes > RevitProtocol.MaxResultBytes)
                     throw new ScriptSizeExceededException();
             }
         }

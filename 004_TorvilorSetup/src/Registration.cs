@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Xml;
 using System.Xml.Linq;
-using Torvilor.Setup;
 
 namespace Torvilor.Setup
 {

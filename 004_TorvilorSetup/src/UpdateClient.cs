@@ -40,39 +40,39 @@ public sealed class UpdateClient
     {
         // Only the first target sets the version and framework in the query. An empty
         // SupportedTargets list throws here.
-        var ziel = _package.SupportedTargets[0];
-        var frage =
-            StringTable.GetString271() + Uri.EscapeDataString(ziel.RevitVersion) +
-            StringTable.GetString272() + Uri.EscapeDataString(ziel.Framework);
+        var target = _package.SupportedTargets[0];
+        var query =
+            StringTable.GetString271() + Uri.EscapeDataString(target.RevitVersion) +
+            StringTable.GetString272() + Uri.EscapeDataString(target.Framework);
         // Only schema 2 also sends the keys of all supported targets.
         if (_package.SchemaVersion is 2)
         {
-            frage += StringTable.GetString273() + Uri.EscapeDataString(
-                string.Join(StringTable.GetString274(), _package.SupportedTargets.Select(static zeile => zeile.Key)));
+            query += StringTable.GetString273() + Uri.EscapeDataString(
+                string.Join(StringTable.GetString274(), _package.SupportedTargets.Select(static supported => supported.Key)));
         }
         if (_package.RevitProtocol is not null)
-            frage += StringTable.GetString275() + Uri.EscapeDataString(_package.RevitProtocol);
-        var ausgabe = new Uri(new Uri(_package.Origin), frage);
+            query += StringTable.GetString275() + Uri.EscapeDataString(_package.RevitProtocol);
+        var uri = new Uri(new Uri(_package.Origin), query);
 
         // ResponseHeadersRead returns after the headers, so the size checks below run before any
         // of the body is buffered.
-        using var antwort = await _http.GetAsync(ausgabe, HttpCompletionOption.ResponseHeadersRead, ct);
+        using var response = await _http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
 
-        if (antwort.StatusCode == System.Net.HttpStatusCode.NoContent) return null; // Die Installation ist aktuell.
-        if (antwort.StatusCode != System.Net.HttpStatusCode.OK)
+        if (response.StatusCode == System.Net.HttpStatusCode.NoContent) return null; // Die Installation ist aktuell.
+        if (response.StatusCode != System.Net.HttpStatusCode.OK)
             throw new HttpRequestException(StringTable.GetString276());
 
         // Obergrenze für das Manifest: 64 KiB, vor und beim Puffern.
-        if (antwort.Content.Headers.ContentLength is { } laenge && laenge > 65_536)
+        if (response.Content.Headers.ContentLength is { } length && length > 65_536)
             throw new InvalidOperationException(StringTable.GetString277());
         // The 64 KiB limit also covers responses without a Content-Length header: buffering fails
         // once the body grows past it, so an oversized body never reaches the parser.
-        await antwort.Content.LoadIntoBufferAsync(65_536, ct);
+        await response.Content.LoadIntoBufferAsync(65_536, ct);
 
-        var alt = await antwort.Content.ReadAsStringAsync(ct);
-        var neu = JsonSerializer.Deserialize<UpdateManifest>(alt, Package.Json)
+        var body = await response.Content.ReadAsStringAsync(ct);
+        var manifest = JsonSerializer.Deserialize<UpdateManifest>(body, Package.Json)
                ?? throw new InvalidOperationException(StringTable.GetString278());
-        return neu.ValidateFor(_package) ? neu : null;
+        return manifest.ValidateFor(_package) ? manifest : null;
     }
 
     /// <summary>
@@ -111,51 +111,51 @@ public sealed class UpdateClient
 
         // Erst in eine temporäre Datei, erst nach der Prüfung nach `path`; die temporäre Datei wird
         // in jedem Fall wieder gelöscht.
-        var auslagerung = path + StringTable.GetString19() + Guid.NewGuid().ToString(StringTable.GetString20()) + StringTable.GetString282();
+        var temporary = path + StringTable.GetString19() + Guid.NewGuid().ToString(StringTable.GetString20()) + StringTable.GetString282();
         try
         {
-            var ausgabe = new Uri(new Uri(_package.Origin), manifest.DownloadPath);
-            using (var antwort = await _http.GetAsync(ausgabe, HttpCompletionOption.ResponseHeadersRead, ct))
+            var uri = new Uri(new Uri(_package.Origin), manifest.DownloadPath);
+            using (var response = await _http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct))
             {
-                if (antwort.StatusCode != System.Net.HttpStatusCode.OK)
+                if (response.StatusCode != System.Net.HttpStatusCode.OK)
                     throw new HttpRequestException(StringTable.GetString283());
                 // A missing Content-Length passes here. In that case the byte count in the copy
                 // loop and the final length check enforce the size.
-                if (antwort.Content.Headers.ContentLength is { } laenge && laenge != manifest.Size)
+                if (response.Content.Headers.ContentLength is { } length && length != manifest.Size)
                     throw new InvalidOperationException(StringTable.GetString284());
 
-                using (var von = await antwort.Content.ReadAsStreamAsync(ct))
-                using (var nach = new FileStream(auslagerung, FileMode.CreateNew, FileAccess.Write,
+                using (var source = await response.Content.ReadAsStreamAsync(ct))
+                using (var destination = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write,
                     FileShare.None, 81_920, useAsync: true))
                 {
-                    var puffer = new byte[81_920];
-                    var gelesen = 0L;
-                    while (await von.ReadAsync(puffer, ct) is var n && n > 0)
+                    var buffer = new byte[81_920];
+                    var read = 0L;
+                    while (await source.ReadAsync(buffer, ct) is var n && n > 0)
                     {
-                        gelesen += n;
+                        read += n;
                         // This stops the copy before a single byte past manifest.Size is written.
                         // A body that ends early is caught later by the length check in
                         // VerifyFileAsync.
-                        if (gelesen > manifest.Size)
+                        if (read > manifest.Size)
                             throw new InvalidOperationException(StringTable.GetString285());
-                        await nach.WriteAsync(puffer.AsMemory(0, n), ct);
+                        await destination.WriteAsync(buffer.AsMemory(0, n), ct);
                     }
                 }
             }
 
             // The file is checked before it is moved, so `path` only ever receives a file that
             // matched the manifest.
-            await VerifyFileAsync(auslagerung, manifest, ct);
+            await VerifyFileAsync(temporary, manifest, ct);
             // Overwrite is needed because another download may have placed a file at `path` after
             // the existence check above.
-            File.Move(auslagerung, path, overwrite: true);
+            File.Move(temporary, path, overwrite: true);
             return path;
         }
         finally
         {
             // After a successful move the temporary file is gone. File.Delete does not throw for a
             // missing file, so this is harmless on the success path.
-            File.Delete(auslagerung);
+            File.Delete(temporary);
         }
     }
 
@@ -164,15 +164,15 @@ public sealed class UpdateClient
     /// </summary>
     public static async Task VerifyFileAsync(string path, UpdateManifest manifest, CancellationToken ct)
     {
-        using var datei = File.OpenRead(path);
+        using var file = File.OpenRead(path);
         // The cheap length comparison runs first, so a file of the wrong size is never hashed.
-        if (datei.Length != manifest.Size)
+        if (file.Length != manifest.Size)
             throw new InvalidOperationException(StringTable.GetString286());
 
-        var haerchen = await SHA256.HashDataAsync(datei, ct);
+        var hash = await SHA256.HashDataAsync(file, ct);
         // The comparison ignores case because Convert.ToHexString produces uppercase hex, and the
         // manifest may use either case.
-        if (!Convert.ToHexString(haerchen).Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase))
+        if (!Convert.ToHexString(hash).Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException(StringTable.GetString286());
     }
 }

@@ -12,11 +12,8 @@ using App.Strings;
 namespace Torvilor.Bridge;
 
 [McpServerToolType]
-public sealed class TorvilorTools(DeviceSession device, RevitConnection revit)
+public sealed class TorvilorTools(DeviceSession session, RevitConnection connection)
 {
-    DeviceSession session = device;
-    RevitConnection connection = revit;
-
     [McpServerTool(Name = "execute_revit_code", ReadOnly = false, Destructive = true, Idempotent = false)]
     [Description("C# kodunu Revit API bağlamında senkron çalıştırır. uiapp (UIApplication), app, uidoc ve doc hazırdır; aktif belge yoksa uidoc/doc null olabilir. Revit DB/UI, System ve LINQ içe aktarılmıştır; ek using direktifleri desteklenir. Okuma ve değişiklik için doğrudan Revit API kullanın; değişikliklerde kod kendi using Transaction'ını açıp commit eder. return ile JSON'a çevrilebilir sonuç döndürün; Task/async kullanmayın. Her yeni işlem için yeni UUID requestId üretin. queued/running/delivery_unknown yanıtında aynı sessionId, requestId ve kodla tekrar çağırın. Tek oturum otomatik seçilir; birden fazla varsa yanıt oturumları döndürür, kod çalışmaz.")]
     public Task<string> Execute([Description("C# metot gövdesi; isteğe bağlı using direktifleri ve return sonucu.")] string code, [Description("Bu işleme ait UUID. Yanıt kaybolursa veya işlem sürüyorsa aynı kod ve aynı kimlikle tekrar çağırın.")] Guid requestId, CancellationToken ct, [Description("Revit oturum kimliği. Tek açık oturumda ilk çağrıda boş bırakılabilir; tekrarlarda dönen kimliği kullanın.")] Guid? sessionId = default) => Try(async () =>
