@@ -7,7 +7,7 @@ namespace Torvilor.Tests;
 /// <summary>Updater.exe under mono, in a home folder of its own.</summary>
 public class UpdaterTests
 {
-    static readonly string Bin = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../003_Updater/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48"));
+    static readonly string Bin = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/Updater/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48"));
     readonly string home = Directory.CreateTempSubdirectory().FullName;
     readonly Lab lab;
 
