@@ -52,7 +52,7 @@ static class SetupProgram
    if(command!=Labels.Y()&&command!=Labels.y()&&command!=Labels.Z()&&command!=Labels.z())throw new InvalidOperationException(Labels.aA());
    Directory.CreateDirectory(Path.GetDirectoryName(paths.State));
    using var lockFile=new FileStream(paths.State+Labels.c(),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
-   ScheduledTaskManager.ReadRegisteredPath(paths);
+   ScheduledTaskManager.ReadRegisteredTask(paths);
    if(command==Labels.Y()||command==Labels.y())
    {
     client.Check();

@@ -10,12 +10,12 @@ namespace Updater;
 internal partial class UpdatePromptForm : Form
 {
     private readonly PictureBox logo = new() { SizeMode = PictureBoxSizeMode.Zoom, TabStop = false };
-    private readonly Label title = CreateLabel(22, FontStyle.Bold, Color.FromArgb(23, 23, 23)), subtitle = CreateLabel(11), mode = CreateLabel(9);
+    private readonly Label title = CreateLabel(22, FontStyle.Bold, Color.FromArgb(23, 23, 23)), subtitle = CreateLabel(11), codeCaption = CreateLabel(9);
     private readonly Panel tokenSet = new() { BorderStyle = BorderStyle.FixedSingle };
     private readonly TextBox token = new() { BorderStyle = BorderStyle.None, MaxLength = 64, CharacterCasing = CharacterCasing.Upper, Font = new(Resources.Labels.F(), 14), PlaceholderText = Resources.Labels.f(), AccessibleName = Resources.Labels.G(), TabIndex = 0 };
     private readonly RoundedButton primary = new();
     private readonly LinkLabel toggle = CreateLinkLabel(Resources.Labels.g());
-    private readonly Label permissions = CreateLabel(9, color: Color.FromArgb(130, 130, 130)), details = CreateLabel(10, color: Color.FromArgb(100, 100, 100)), message = CreateLabel(10, color: Color.FromArgb(100, 100, 100));
+    private readonly Label footer = CreateLabel(9, color: Color.FromArgb(130, 130, 130)), details = CreateLabel(10, color: Color.FromArgb(100, 100, 100)), message = CreateLabel(10, color: Color.FromArgb(100, 100, 100));
     private Level state;
     private string heading = Resources.Labels.H(), line = Resources.Labels.H(), button = Resources.Labels.H();
     private bool advanced;
@@ -28,7 +28,7 @@ internal partial class UpdatePromptForm : Form
     protected void AddSecondaryAction(EventHandler handler) => secondaryAction += handler;
     protected void RemoveSecondaryAction(EventHandler handler) => secondaryAction -= handler;
     protected bool AllowsCancel => allowsCancel;
-    protected UpdatePromptForm(bool exec, string ver, bool allowCancel)
+    protected UpdatePromptForm(bool showVersion, string version, bool allowCancel)
     {
         // Layout is suspended so that adding controls and calling SetMode produce a single layout
         // pass.
@@ -51,18 +51,18 @@ internal partial class UpdatePromptForm : Form
         using Image source = Image.FromStream(resource);
         logo.Image = new Bitmap(source);
         logo.AccessibleName = Resources.Labels.B();
-        mode.Text = Resources.Labels.G();
+        codeCaption.Text = Resources.Labels.G();
         tokenSet.TabIndex = 0;
         tokenSet.Controls.Add(token);
         // Typing only re-evaluates whether the button is enabled. It does not run a full state
         // update.
-        token.TextChanged += ScheduleUpdateState;
-        permissions.Text = exec ? Resources.Labels.j() + ver : Resources.Labels.H();
+        token.TextChanged += OnCodeChanged;
+        footer.Text = showVersion ? Resources.Labels.j() + version : Resources.Labels.H();
         primary.TabIndex = 1;
         toggle.TabIndex = 2;
         primary.Click += Submit;
-        toggle.LinkClicked += Expand;
-        Controls.AddRange([logo, title, subtitle, mode, tokenSet, primary, toggle, permissions, details, message]);
+        toggle.LinkClicked += ToggleAdvanced;
+        Controls.AddRange([logo, title, subtitle, codeCaption, tokenSet, primary, toggle, footer, details, message]);
         AcceptButton = primary;
         // The dialog starts in Checking, where the primary button is disabled.
         SetMode(Level.Checking, Resources.Labels.K(), Resources.Labels.k(), Resources.Labels.L());
@@ -98,7 +98,7 @@ internal partial class UpdatePromptForm : Form
 
     protected void SetWarningText(string text) => message.Text = text;
     protected void SetDetailText(string text) => details.Text = text;
-    protected void SetStatusText(string text) => permissions.Text = text;
+    protected void SetStatusText(string text) => footer.Text = text;
 
     private void UpdateState()
     {
@@ -114,7 +114,7 @@ internal partial class UpdatePromptForm : Form
         // The code box shows only in the normal view and in EnterCode, Activating or CodeRejected. In
         // Activating it is visible but read-only.
         bool showCode = !advanced && state is Level.EnterCode or Level.Activating or Level.CodeRejected;
-        tokenSet.Visible = mode.Visible = showCode;
+        tokenSet.Visible = codeCaption.Visible = showCode;
         token.ReadOnly = state == Level.Activating;
         details.Visible = message.Visible = advanced;
         toggle.Text = advanced ? Resources.Labels.m() : Resources.Labels.g();
@@ -142,7 +142,7 @@ internal partial class UpdatePromptForm : Form
         Place(subtitle, 36, 148, 488, advanced ? 32 : state is Level.Connected or Level.CodeRejected or Level.NeedsRepair ? 84 : 52);
         // In CodeRejected the code box sits 40 units lower to make room for the taller subtitle.
         int topY = state == Level.CodeRejected ? 236 : 196;
-        Place(mode, 36, topY, 488, 22);
+        Place(codeCaption, 36, topY, 488, 22);
         Place(tokenSet, 36, topY + 24, 488, 44);
         // These coordinates are relative to the bordered panel, not the form.
         Place(token, 12, 8, 460, 28);
@@ -153,7 +153,7 @@ internal partial class UpdatePromptForm : Form
         // The footer is placed 37 units above the bottom, with the height converted back to 96 DPI
         // units. At 96 DPI and height 340, the footer top is 303.
         int footerY = (int)(ClientSize.Height / (DeviceDpi / 96F) - 37F);
-        Place(permissions, 36, footerY, 365, 24);
+        Place(footer, 36, footerY, 365, 24);
         Place(toggle, 425, footerY, 99, 24);
         toggle.TextAlign = ContentAlignment.MiddleRight;
     }
@@ -172,7 +172,7 @@ internal partial class UpdatePromptForm : Form
         base.Dispose(disposing);
     }
 
-    private void ScheduleUpdateState(object? sender, EventArgs e)
+    private void OnCodeChanged(object? sender, EventArgs e)
     {
         UpdatePrimaryEnabled();
     }
@@ -190,7 +190,7 @@ internal partial class UpdatePromptForm : Form
         primaryAction?.Invoke(this, EventArgs.Empty);
     }
 
-    private void Expand(object? sender, LinkLabelLinkClickedEventArgs e)
+    private void ToggleAdvanced(object? sender, LinkLabelLinkClickedEventArgs e)
     {
         advanced = !advanced;
         UpdateState();
